@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
@@ -18,6 +19,9 @@ using System.Security;
 
 namespace LANTEBEX.RibbonEditor
 {
+    public delegate void RequestCompletedDel(object sender, ExecuteCompletedEventArgs e);
+    public delegate void RequestCompletedDelete(object sender, AsyncCompletedEventArgs e);
+
     /// <summary>
     /// Import runs as a chain of async calls: query the solution by unique name, delete it if
     /// found, build and import the package, then call Response. Arguments live in fields between
