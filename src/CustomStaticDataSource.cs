@@ -9,8 +9,7 @@ using ICSharpCode.SharpZipLib.Zip;
 namespace LANTEBEX.RibbonEditor
 {
     /// <summary>
-    /// Lets SharpZipLib read entry data from a stream. GetSource returns null until SetStream is
-    /// called.
+    /// Lets SharpZipLib read entry data from a stream: the file's XML, until SetStream gives another.
     /// </summary>
     public class CustomStaticDataSource : IStaticDataSource 
     {
@@ -21,6 +20,7 @@ namespace LANTEBEX.RibbonEditor
             byte[] arr = Encoding.UTF8.GetBytes(XDocument.Load(Path).ToString());
             Stream w = new MemoryStream();
             w.Write(arr, 0, arr.Length);
+            SetStream(w);
         }       
         
         public Stream GetSource() 
