@@ -153,7 +153,7 @@ namespace LANTEBEX.RibbonEditor
                 //load new solution from Silverlight resource
                 XDocument document = XDocument.Load("LANTEBEX.RibbonEditor;component/Resources/solution.xml");
                 //update version for new CRM
-                if (isNewCRM)
+                if (newCRM)
                 {
                     // The template root must carry a version attribute, or FirstOrDefault returns
                     // null and this line throws.
@@ -410,7 +410,7 @@ namespace LANTEBEX.RibbonEditor
         //get all solution entities from query
         void service_RetrieveSolutionForDeleteCompleted(object sender, RetrieveMultipleCompletedEventArgs e)
         {
-            service.RetrieveMultipleCompleted -= new EventHandler<RetrieveMultipleCompletedEventArgs>(service_RetrieveMultipleCompleted);
+            service.RetrieveMultipleCompleted -= new EventHandler<RetrieveMultipleCompletedEventArgs>(service_RetrieveSolutionForDeleteCompleted);
             // When no solution matches, nothing is deleted and ResponseDelete is never called.
             if (e.Result.Entities.Count != 0 && e.Result.Entities[0].Id != null)
             {
