@@ -151,7 +151,7 @@ namespace LANTEBEX.RibbonEditor
             using (ZipOutputStream zipStream = new ZipOutputStream(mem))
             {
                 //load new solution from Silverlight resource
-                XDocument document = XDocument.Load("LANTEBEX.RibbonEditor;component/Resources/solution.xml");
+                XDocument document = XDocument.Load(typeof(RibbonEditor).Assembly.GetManifestResourceStream("LANTEBEX.RibbonEditor;component/Resources/solution.xml"));
                 //update version for new CRM
                 if (newCRM)
                 {
@@ -162,8 +162,8 @@ namespace LANTEBEX.RibbonEditor
                     document.Root.Add(new XAttribute("SolutionPackageVersion", "6.1"));
                 }
 
-                XDocument content = XDocument.Load("LANTEBEX.RibbonEditor;component/Resources/[Content_Types].xml");
-                XDocument customization = XDocument.Load("LANTEBEX.RibbonEditor;component/Resources/customizations.xml");
+                XDocument content = XDocument.Load(typeof(RibbonEditor).Assembly.GetManifestResourceStream("LANTEBEX.RibbonEditor;component/Resources/[Content_Types].xml"));
+                XDocument customization = XDocument.Load(typeof(RibbonEditor).Assembly.GetManifestResourceStream("LANTEBEX.RibbonEditor;component/Resources/customizations.xml"));
                 // The template must contain SolutionManifest; every step below dereferences it.
                 XElement solutionManifest = document.Descendants("SolutionManifest").FirstOrDefault();
                 
