@@ -7,11 +7,9 @@ using System.Xml.Linq;
 
 namespace LANTEBEX.RibbonEditor.Examples
 {
-    /// <summary>
-    /// Does the Silverlight page's part as the library's caller:
-    ///   import &lt;org url&gt; &lt;solution&gt; &lt;ribbon file&gt; &lt;newCRM&gt; &lt;entity&gt;:&lt;logical name&gt;:&lt;main grid&gt;:&lt;sub grid&gt; ...
-    ///   delete &lt;org url&gt; &lt;solution&gt;
-    /// </summary>
+    // Does the Silverlight page's part as the library's caller:
+    //   import <org url> <solution> <ribbon file> <newCRM> <entity>:<logical name>:<main grid>:<sub grid> ...
+    //   delete <org url> <solution>
     public static class Program
     {
         static void Main(string[] args)
