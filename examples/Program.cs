@@ -19,14 +19,10 @@ namespace LANTEBEX.RibbonEditor.Examples
             string solution = args[2];
             if (args[0] == "delete")
             {
-                bool answered = false;
+                // Without a match the answer is the lookup's own completion.
                 new UiThread().Run(() => editor.getExistingSolutionToDelete(solution, url, (sender, e) =>
-                {
-                    answered = true;
-                    Console.WriteLine(e.Error == null ? "Deleted " + solution : "Delete failed: " + e.Error.Message);
-                }));
-                if (!answered)
-                    Console.WriteLine("No answer: no solution is named " + solution);
+                    Console.WriteLine(e.Error != null ? "Delete failed: " + e.Error.Message
+                        : e is CRMService.RetrieveMultipleCompletedEventArgs ? "No solution is named " + solution : "Deleted " + solution)));
                 return;
             }
             // The ribbon file's root holds the CustomAction, CommandDefinition, EnableRule and DisplayRule elements.
@@ -39,6 +35,11 @@ namespace LANTEBEX.RibbonEditor.Examples
                 entities.Select(a => bool.Parse(a[2])).ToArray(), entities.Select(a => bool.Parse(a[3])).ToArray(),
                 (sender, e) =>
                 {
+                    if (e.Error != null)
+                    {
+                        Console.WriteLine("Import failed: " + e.Error.Message);
+                        return;
+                    }
                     File.WriteAllBytes(solution + ".zip", (byte[])e.Result.Results.Single(r => r.Key == "SolutionZip").Value);
                     Console.WriteLine("Imported " + solution + ", package written to " + solution + ".zip; results: " + string.Join(", ", e.Result.Results.Select(r => r.Key)));
                 },

@@ -119,8 +119,10 @@ namespace LANTEBEX.RibbonEditor
             // another import.
             service.RetrieveMultipleCompleted -= new EventHandler<RetrieveMultipleCompletedEventArgs>(service_RetrieveMultipleCompleted);
             // Only the first match is used. When nothing matches, the import starts at once
-            // without a delete.
-            if (e.Result.Entities.Count != 0 && e.Result.Entities[0].Id != null)
+            // without a delete. When the lookup fails, Response gets its error.
+            if (e.Error != null)
+                resptoreturn(sender, new ExecuteCompletedEventArgs(null, e.Error));
+            else if (e.Result.Entities.Count != 0 && e.Result.Entities[0].Id != null)
             {
                 // The import must wait for the delete to finish, so ImportSol runs from
                 // DeleteCompleted rather than here.
@@ -355,11 +357,10 @@ namespace LANTEBEX.RibbonEditor
         }
         void service_ExecuteCompleted(object sender, ExecuteCompletedEventArgs e)
         {
-            if (ImportedStream != null)
+            if (ImportedStream != null && e.Error == null)
             {
-                // The package bytes are added to the results under "SolutionZip". Reading e.Result
-                // throws when the call failed, so a failed import surfaces here and not in
-                // Response.
+                // The package bytes are added to the results under "SolutionZip". A failed import
+                // reaches Response with its error.
                 e.Result.Results.Add(
                     new KeyValuePair<string, object>("SolutionZip", ImportedStream.ToArray()));
             }
@@ -411,12 +412,15 @@ namespace LANTEBEX.RibbonEditor
         void service_RetrieveSolutionForDeleteCompleted(object sender, RetrieveMultipleCompletedEventArgs e)
         {
             service.RetrieveMultipleCompleted -= new EventHandler<RetrieveMultipleCompletedEventArgs>(service_RetrieveSolutionForDeleteCompleted);
-            // When no solution matches, nothing is deleted and ResponseDelete is never called.
-            if (e.Result.Entities.Count != 0 && e.Result.Entities[0].Id != null)
+            // When the lookup fails or no solution matches, nothing is deleted and ResponseDelete
+            // gets the lookup's completion, with its error if any.
+            if (e.Error == null && e.Result.Entities.Count != 0 && e.Result.Entities[0].Id != null)
             {
                 service.DeleteAsync("solution", e.Result.Entities[0].Id);
                 service.DeleteCompleted += new EventHandler<System.ComponentModel.AsyncCompletedEventArgs>(service_SolutionDeletingCompleted);
             }
+            else
+                ResponseDelete(sender, e);
         }
         void service_SolutionDeletingCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {

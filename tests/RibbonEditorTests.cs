@@ -99,17 +99,31 @@ namespace LANTEBEX.RibbonEditor.Tests
         }
 
         [Fact]
-        public void Delete_RemovesTheNamedSolutionAndAnswers_OrNothingWhenNoneHasTheName()
+        public void Delete_RemovesTheNamedSolution_AndAnswersAlsoWhenNoneHasTheName()
         {
             crm.Solutions["Ribbons"] = Guid.NewGuid();
             crm.Solutions["Other"] = Guid.NewGuid();
             int answers = 0;
 
             new UiThread().Run(() => new RibbonEditor().getExistingSolutionToDelete("Ribbons", url, (sender, e) => { Assert.Null(e.Error); answers++; }));
-            new UiThread().Run(() => new RibbonEditor().getExistingSolutionToDelete("Missing", url, (sender, e) => answers++));
+            new UiThread().Run(() => new RibbonEditor().getExistingSolutionToDelete("Missing", url, (sender, e) => { Assert.Null(e.Error); answers++; }));
 
-            Assert.Equal(1, answers);
+            Assert.Equal(2, answers);
             Assert.Equal(new[] { "Other" }, crm.Solutions.Keys);
+        }
+
+        [Fact]
+        public void ImportAndDelete_WhenTheLookupFails_AnswerWithTheError()
+        {
+            host.Close();
+            Exception importError = null, deleteError = null;
+
+            new UiThread().Run(() => new RibbonEditor().Import("Ribbons", new[] { "account" }, new[] { "account" }, new XElement[0], new XElement[0],
+                new XElement[0], new XElement[0], new[] { true }, new[] { false }, (sender, e) => importError = e.Error, url, false));
+            new UiThread().Run(() => new RibbonEditor().getExistingSolutionToDelete("Ribbons", url, (sender, e) => deleteError = e.Error));
+
+            Assert.IsType<EndpointNotFoundException>(importError);
+            Assert.IsType<EndpointNotFoundException>(deleteError);
         }
     }
 }
