@@ -207,7 +207,8 @@ namespace LANTEBEX.RibbonEditor
                             entities.AddFirst(XElement.Parse(string.Format("<Entity><Name LocalizedName=\"{0}\" OriginalName=\"{0}\">{0}</Name><ObjectTypeCode>1</ObjectTypeCode><RibbonDiffXml></RibbonDiffXml></Entity>", entityname)));
                         }
 
-                        XElement ribbondiffxml = entities.Descendants("RibbonDiffXml").FirstOrDefault();
+                        // A new Entity was added first, so it is the first element.
+                        XElement ribbondiffxml = (entity ?? entities.Element("Entity")).Descendants("RibbonDiffXml").FirstOrDefault();
 
                         // add rules
 

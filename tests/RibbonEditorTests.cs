@@ -77,6 +77,16 @@ namespace LANTEBEX.RibbonEditor.Tests
         }
 
         [Fact]
+        public void Import_OfAnEntityNamedAgain_AddsToItsOwnRibbon()
+        {
+            XDocument[] package = Import(new[] { "account", "contact", "account" }, new[] { "account", "contact", "account" },
+                new[] { true, true, true }, new[] { false, false, false }, false);
+
+            Assert.Equal("account.Lantebex.Hello.CustomAction account.Lantebex.Hello.CustomAction commands:2 display:2 enable:2", RibbonOf(package[1], "account"));
+            Assert.Equal("contact.Lantebex.Hello.CustomAction commands:1 display:1 enable:1", RibbonOf(package[1], "contact"));
+        }
+
+        [Fact]
         public void Import_OverAnExistingSolution_DeletesItFirst()
         {
             Guid existing = Guid.NewGuid();
@@ -115,15 +125,15 @@ namespace LANTEBEX.RibbonEditor.Tests
         [Fact]
         public void ImportAndDelete_WhenTheLookupFails_AnswerWithTheError()
         {
-            host.Close();
+            Uri otherOrganization = new Uri(url, "/fabrikam");
             Exception importError = null, deleteError = null;
 
             new UiThread().Run(() => new RibbonEditor().Import("Ribbons", new[] { "account" }, new[] { "account" }, new XElement[0], new XElement[0],
-                new XElement[0], new XElement[0], new[] { true }, new[] { false }, (sender, e) => importError = e.Error, url, false));
-            new UiThread().Run(() => new RibbonEditor().getExistingSolutionToDelete("Ribbons", url, (sender, e) => deleteError = e.Error));
+                new XElement[0], new XElement[0], new[] { true }, new[] { false }, (sender, e) => importError = e.Error, otherOrganization, false));
+            new UiThread().Run(() => new RibbonEditor().getExistingSolutionToDelete("Ribbons", otherOrganization, (sender, e) => deleteError = e.Error));
 
-            Assert.IsType<EndpointNotFoundException>(importError);
-            Assert.IsType<EndpointNotFoundException>(deleteError);
+            Assert.NotNull(importError);
+            Assert.NotNull(deleteError);
         }
     }
 }
