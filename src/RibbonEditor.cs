@@ -170,16 +170,15 @@ namespace LANTEBEX.RibbonEditor
                 XElement solutionManifest = document.Descendants("SolutionManifest").FirstOrDefault();
                 
                 XElement localizedName = solutionManifest.Element("LocalizedName");
-                // SolutionName is formatted into markup unescaped, so a quote, < or & in it makes
-                // XElement.Parse throw.
+                // SolutionName is escaped, so a quote, < or & in it stays text in the markup.
                 if (localizedName == null)
-                    solutionManifest.AddFirst(XElement.Parse(string.Format("<LocalizedNames><LocalizedName description=\"{0}\" languagecode=\"1033\" /></LocalizedNames>", SolutionName)));
+                    solutionManifest.AddFirst(XElement.Parse(string.Format("<LocalizedNames><LocalizedName description=\"{0}\" languagecode=\"1033\" /></LocalizedNames>", SecurityElement.Escape(SolutionName))));
 
                
                 // Both inserts use AddFirst, so UniqueName ends up before LocalizedNames.
                 XElement uniqueName = solutionManifest.Element("UniqueName");
                 if (uniqueName == null)
-                    solutionManifest.AddFirst(XElement.Parse(string.Format(" <UniqueName>{0}</UniqueName>", SolutionName)));
+                    solutionManifest.AddFirst(XElement.Parse(string.Format(" <UniqueName>{0}</UniqueName>", SecurityElement.Escape(SolutionName))));
                 // i advances for null names too, which keeps the parallel arrays aligned.
                 int i = 0;
                 foreach (string entityname in Entityname)
