@@ -206,7 +206,7 @@ namespace LANTEBEX.RibbonEditor
                             entities.AddFirst(XElement.Parse(string.Format("<Entity><Name LocalizedName=\"{0}\" OriginalName=\"{0}\">{0}</Name><ObjectTypeCode>1</ObjectTypeCode><RibbonDiffXml></RibbonDiffXml></Entity>", entityname)));
                         }
 
-                        // A new Entity was added first, so it is the first element.
+                        // A new Entity was added first, so Element("Entity") finds it.
                         XElement ribbondiffxml = (entity ?? entities.Element("Entity")).Descendants("RibbonDiffXml").FirstOrDefault();
 
                         // add rules
