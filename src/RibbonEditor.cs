@@ -59,12 +59,12 @@ namespace LANTEBEX.RibbonEditor
             // for ImportSol after the query and delete round trips.
             ename = Entityname;
             lname = LogicalName;
-            cusacti = CustomAction;
-            comndefi = CommandDefinition;
-            enarle = EnableRule;
-            disrle = DisplayRule;
-            maigri = Maingrid;
-            subgri = Subgrid;
+            customAction = CustomAction;
+            commandDefinition = CommandDefinition;
+            enableRule = EnableRule;
+            displayRule = DisplayRule;
+            mainGrid = Maingrid;
+            subGrid = Subgrid;
             resptoreturn = res;
             servurl = serverurl;
             isNewCRM = newCRM;
@@ -131,14 +131,14 @@ namespace LANTEBEX.RibbonEditor
             }
             else
             {
-                ImportSol(solname, ename, lname, cusacti, comndefi, enarle, disrle, maigri, subgri, resptoreturn, servurl, isNewCRM);
+                ImportSol(solname, ename, lname, customAction, commandDefinition, enableRule, displayRule, mainGrid, subGrid, resptoreturn, servurl, isNewCRM);
             }
         }
         void service_DeleteCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
             // Detached so a later delete on this client does not trigger another import.
             service.DeleteCompleted -= new EventHandler<System.ComponentModel.AsyncCompletedEventArgs>(service_DeleteCompleted);
-            ImportSol(solname, ename, lname, cusacti, comndefi, enarle, disrle, maigri, subgri, resptoreturn, servurl, isNewCRM);
+            ImportSol(solname, ename, lname, customAction, commandDefinition, enableRule, displayRule, mainGrid, subGrid, resptoreturn, servurl, isNewCRM);
         }
         /// <summary>
         /// Entityname, LogicalName, Maingrid and Subgrid are parallel arrays indexed by i and must
@@ -434,12 +434,12 @@ namespace LANTEBEX.RibbonEditor
         // solution variables
         private string[] ename;
         private string[] lname;
-        private XElement[] cusacti;
-        private XElement[] comndefi;
-        private XElement[] enarle;
-        private XElement[] disrle;
-        private bool[] maigri;
-        private bool[] subgri;
+        private XElement[] customAction;
+        private XElement[] commandDefinition;
+        private XElement[] enableRule;
+        private XElement[] displayRule;
+        private bool[] mainGrid;
+        private bool[] subGrid;
         private RequestCompletedDel resptoreturn;
         private Uri servurl;
         private bool isNewCRM;
