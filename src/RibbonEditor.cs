@@ -76,8 +76,8 @@ namespace LANTEBEX.RibbonEditor
             BasicHttpBinding basicHttpBinding = new BasicHttpBinding(Uri.UriSchemeHttps == URI.Scheme ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.TransportCredentialOnly);
             // The maximum int size lifts the default 65536-byte limit, so large query results and
             // import responses are not rejected.
-            basicHttpBinding.MaxReceivedMessageSize = 2147483647;
-            basicHttpBinding.MaxBufferSize = 2147483647;
+            basicHttpBinding.MaxReceivedMessageSize = int.MaxValue;
+            basicHttpBinding.MaxBufferSize = int.MaxValue;
             // Ten-minute timeouts, so a long solution import is not cut off at the binding
             // defaults.
             basicHttpBinding.SendTimeout = TimeSpan.FromMinutes(10);
@@ -379,8 +379,8 @@ namespace LANTEBEX.RibbonEditor
             //creating URI from [SERVER NAME] and Organization.svc
             Uri URI = new Uri(serverUrl + "/XRMServices/2011/Organization.svc/web");
             BasicHttpBinding basicHttpBinding = new BasicHttpBinding(Uri.UriSchemeHttps == URI.Scheme ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.TransportCredentialOnly);
-            basicHttpBinding.MaxReceivedMessageSize = 2147483647;
-            basicHttpBinding.MaxBufferSize = 2147483647;
+            basicHttpBinding.MaxReceivedMessageSize = int.MaxValue;
+            basicHttpBinding.MaxBufferSize = int.MaxValue;
             basicHttpBinding.SendTimeout = TimeSpan.FromMinutes(10);
             basicHttpBinding.CloseTimeout = TimeSpan.FromMinutes(10);
             basicHttpBinding.OpenTimeout = TimeSpan.FromMinutes(10);
