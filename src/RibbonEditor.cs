@@ -335,11 +335,9 @@ namespace LANTEBEX.RibbonEditor
                 zipStream.Write(Encoding.UTF8.GetBytes(content.ToString()), 0, Encoding.UTF8.GetBytes(content.ToString()).Length);
                 zipStream.PutNextEntry(new ZipEntry("customizations.xml"));
                 zipStream.Write(Encoding.UTF8.GetBytes(customization.ToString()), 0, Encoding.UTF8.GetBytes(customization.ToString()).Length);
-                byte[] arry = new byte[mem.Length];
                 // Finish writes the zip central directory. Without it, the bytes in mem are not a
                 // complete archive.
                 zipStream.Finish();
-                string readCount = (mem.Read(arry, 0, arry.Length)).ToString();
                 mem.Position = 0;
             }
             OrganizationRequest impo = new OrganizationRequest();
